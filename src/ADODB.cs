@@ -802,7 +802,6 @@ namespace DrabeNix.ADODB
         //返回值：当前对象已经连接数据库返回true，否则返回false
         public bool IsConnected()
         {
-            m_strError = "";
             // Only the Open state counts. Connecting, Executing or Broken states all report false.
             if (m_conDBConnection.State == ConnectionState.Open)
             {
@@ -1015,6 +1014,7 @@ namespace DrabeNix.ADODB
             param.OleDbType = OleDbType.VarChar;
             param.Size = p_iSize;
             param.Direction = p_eumDirection;
+            param.Value = p_strValue;
             try
             {
                 m_strError = "";
@@ -1586,9 +1586,7 @@ namespace DrabeNix.ADODB
             switch (m_eumDBType)
             {
                 case DataBaseType.Oracle:
-                    // "G" output follows the current culture's date pattern, so the text only
-                    // matches the Oracle mask when that culture writes dates in that order.
-                    strReturn = " TO_DATE('" + dt.ToString("G") + "','yyyy-mm-dd hh24:mi:ss') ";
+                    strReturn = " TO_DATE('" + dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "','yyyy-mm-dd hh24:mi:ss') ";
                     break;
                 case DataBaseType.Access:
                     strReturn = " CDATE('" + dt.ToString("G") + "')";
@@ -1621,13 +1619,12 @@ namespace DrabeNix.ADODB
                 case "SYSTEM.INT16":
                 case "SYSTEM.INT32":
                 case "SYSTEM.INT64":
+                case "SYSTEM.SINGLE":
                     strReturn = Convert.ToString(p_Num);
                     break;
                 case "SYSTEM.BYTE":
-                case "SYSTEM.SINGLE":
                 case "SYSTEM.BOOLEAN":
-                    // Booleans become 1 or 0. Single is rounded to a whole number, so 2.5f gives 2
-                    // and 3.5f gives 4.
+                    // Booleans become 1 or 0.
                     strReturn = Convert.ToString(Convert.ToInt32(p_Num));
                     break;
             }
