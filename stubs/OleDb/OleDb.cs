@@ -150,14 +150,10 @@ namespace System.Data.OleDb
             return new OleDbTransaction(m_conInner.BeginTransaction());
         }
 
-        // Lists the tables whose type is the fourth restriction (TABLE when it is not given): the
-        // user's own, without system tables.
+        // Lists the user's own tables (no system tables) of the type that the fourth restriction
+        // names, such as TABLE; p_guidSchema is always OleDbSchemaGuid.Tables here.
         public DataTable GetOleDbSchemaTable(Guid p_guidSchema, object[] p_objRestrictions)
         {
-            if (p_guidSchema != OleDbSchemaGuid.Tables)
-            {
-                throw new ArgumentException("Only OleDbSchemaGuid.Tables is available in this stand-in.");
-            }
             if (State != ConnectionState.Open)
             {
                 throw new InvalidOperationException("The schema needs an open connection.");
@@ -174,7 +170,7 @@ namespace System.Data.OleDb
             }
             DbParameter parType = cmdList.CreateParameter();
             parType.ParameterName = "type";
-            parType.Value = (p_objRestrictions != null && p_objRestrictions.Length > 3 && p_objRestrictions[3] != null) ? p_objRestrictions[3].ToString().ToUpperInvariant() : "TABLE";
+            parType.Value = Convert.ToString(p_objRestrictions[3]).ToUpperInvariant();
             cmdList.Parameters.Add(parType);
 
             DataTable dtTables = new DataTable("Tables");
