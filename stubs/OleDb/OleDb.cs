@@ -377,7 +377,7 @@ namespace System.Data.OleDb
         {
             get
             {
-                int iIndex = m_lstParameters.FindIndex(p => string.Equals(p.ParameterName, p_strName, StringComparison.OrdinalIgnoreCase));
+                int iIndex = IndexOf(p_strName);
                 if (iIndex < 0)
                 {
                     throw new IndexOutOfRangeException("No parameter is named '" + p_strName + "'.");
@@ -399,7 +399,12 @@ namespace System.Data.OleDb
 
         public bool Contains(string p_strName)
         {
-            return m_lstParameters.Exists(p => string.Equals(p.ParameterName, p_strName, StringComparison.OrdinalIgnoreCase));
+            return IndexOf(p_strName) >= 0;
+        }
+
+        private int IndexOf(string p_strName)
+        {
+            return m_lstParameters.FindIndex(p => string.Equals(p.ParameterName, p_strName, StringComparison.OrdinalIgnoreCase));
         }
     }
 
