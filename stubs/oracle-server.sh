@@ -10,8 +10,12 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql
 fi
 pg_lsclusters -h | grep -q . || pg_createcluster "$(ls /usr/lib/postgresql | sort -V | tail -n 1)" main
-pg_lsclusters -h | while read -r ver name _port status _rest; do
-  [ "$status" = online ] || pg_ctlcluster "$ver" "$name" start
+pg_lsclusters -h | while read -r ver name port status _rest; do
+  [ "$status" = online ] && continue
+  # A socket lock left by a server that no longer runs blocks the start when its PID is now another program's.
+  lock=/var/run/postgresql/.s.PGSQL.$port.lock
+  if [ -f "$lock" ] && ! grep -qs postgres "/proc/$(head -n 1 "$lock")/cmdline"; then rm -f "$lock"; fi
+  pg_ctlcluster "$ver" "$name" start
 done
 
 as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -q "$@"; }
