@@ -14,7 +14,7 @@ pg_lsclusters -h | while read -r ver name port status _rest; do
   [ "$status" = online ] && continue
   # A socket lock left by a server that no longer runs blocks the start when its PID is now another program's.
   lock=/var/run/postgresql/.s.PGSQL.$port.lock
-  if [ -f "$lock" ] && ! grep -qs postgres "/proc/$(head -n 1 "$lock")/cmdline"; then rm -f "$lock"; fi
+  if [ -f "$lock" ] && [ "$(cat "/proc/$(head -n 1 "$lock")/comm" 2>/dev/null)" != postgres ]; then rm -f "$lock"; fi
   pg_ctlcluster "$ver" "$name" start
 done
 
