@@ -274,6 +274,11 @@ namespace DrabeNix.ADODB
             // Does not check or open the connection. The adapter opens a closed connection for the
             // fill and closes it again. m_strError is left unchanged on success.
             OleDbDataAdapter MyAdapter = new OleDbDataAdapter(p_strSQL, m_conDBConnection);
+            // Same transaction binding as in Open().
+            if (CheckConnection() && m_cAdoCon.IsInTrans)
+            {
+                MyAdapter.SelectCommand.Transaction = m_cAdoCon.Transaction;
+            }
             // p_result is replaced even on failure, so the caller gets an empty table, not null,
             // when false is returned.
             p_result = new DataTable();
@@ -414,7 +419,8 @@ namespace DrabeNix.ADODB
             catch (Exception e)
             {
                 m_strError = e.Message.ToString();
-                return false;
+                m_bEOF = true;
+                return m_bEOF;
             }
         }
         #endregion

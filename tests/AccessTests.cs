@@ -118,6 +118,12 @@ public class AccessTests : IDisposable
         Assert.True(dsRows.Next());
         Assert.True(dsRows.EOF);
         dsRows.Close();
+
+        // A row that fails to read ends the rows.
+        Assert.True(dsRows.Open("SELECT abs(v) AS a FROM (SELECT 1 AS v UNION ALL SELECT -9223372036854775808)"), dsRows.ErrorInfo);
+        Assert.True(dsRows.Next());
+        Assert.True(dsRows.EOF);
+        Assert.Contains("integer overflow", dsRows.ErrorInfo);
     }
 
     [Fact]
@@ -145,6 +151,9 @@ public class AccessTests : IDisposable
         Assert.True(dsRows.GetFieldValeByName("name", out strName));
         Assert.Equal("pear", strName);
         dsRows.Close();
+        DataTable dtRows = null;
+        Assert.True(dsRows.Open("SELECT name FROM fruit", ref dtRows), dsRows.ErrorInfo);
+        Assert.Single(dtRows.Rows);
         Assert.True(m_adoCon.CommitTrans(), m_adoCon.ErrorInfo);
         Assert.False(m_adoCon.IsInTrans);
 

@@ -111,6 +111,9 @@ public class OracleTests
         Assert.True(adoCon.ExcuteStoreProcdure("ora_twice"), adoCon.ErrorInfo);
         Assert.True(adoCon.GetParameterValue(":o1", out iCount));
         Assert.Equal(10, iCount);
+
+        Assert.False(adoCon.ExcuteStoreProcdure("ora_nosuch"));
+        Assert.Contains("ora_nosuch", adoCon.ErrorInfo);
     }
 
     [Fact]
@@ -182,6 +185,14 @@ public class OracleTests
         Assert.Equal(1, adoCon.ExecuteSQL("INSERT INTO ora_trans (id) VALUES (2)"));
         Assert.True(adoCon.CommitTrans(), adoCon.ErrorInfo);
         Assert.Equal(1, CountRows(Connect(), "ora_trans"));
+
+        // A commit that the server refuses reports why.
+        Execute(adoCon, "ALTER TABLE ora_trans ADD UNIQUE (id) DEFERRABLE INITIALLY DEFERRED");
+        Assert.True(adoCon.BeginTrans(), adoCon.ErrorInfo);
+        Assert.Equal(1, adoCon.ExecuteSQL("INSERT INTO ora_trans (id) VALUES (2)"));
+        Assert.False(adoCon.CommitTrans());
+        Assert.Contains("duplicate key", adoCon.ErrorInfo);
+        Assert.Equal(1, CountRows(adoCon, "ora_trans"));
     }
 
     [Fact]

@@ -29,6 +29,7 @@ namespace System.Data.OleDb
         #region 成员变量
         private string m_strConnectionString = "";
         private DbConnection m_conInner = null;
+        private OleDbTransaction m_objTrans = null;
         #endregion
 
         static OleDbConnection()
@@ -55,6 +56,11 @@ namespace System.Data.OleDb
         internal DbConnection InnerConnection
         {
             get { return m_conInner; }
+        }
+
+        internal bool HasPendingTransaction
+        {
+            get { return m_objTrans != null && m_objTrans.AppliesTo(m_conInner); }
         }
         #endregion
 
@@ -147,7 +153,8 @@ namespace System.Data.OleDb
             {
                 throw new InvalidOperationException("A transaction needs an open connection.");
             }
-            return new OleDbTransaction(m_conInner.BeginTransaction());
+            m_objTrans = new OleDbTransaction(m_conInner.BeginTransaction());
+            return m_objTrans;
         }
 
         // Lists the user's own tables (no system tables) of the type that the fourth restriction
@@ -279,8 +286,9 @@ namespace System.Data.OleDb
             m_trnInner = p_trnInner;
         }
 
-        // A transaction that was committed or rolled back, or whose connection was closed, no
-        // longer applies to a command on that connection.
+        // A transaction that was committed or rolled back, even when that failed (PostgreSQL ends a
+        // transaction whose COMMIT fails), or whose connection was closed, no longer applies to a
+        // command on that connection.
         internal bool AppliesTo(DbConnection p_conInner)
         {
             return !m_bFinished && m_trnInner.Connection == p_conInner;
@@ -293,14 +301,26 @@ namespace System.Data.OleDb
 
         public void Commit()
         {
-            m_trnInner.Commit();
-            m_bFinished = true;
+            try
+            {
+                m_trnInner.Commit();
+            }
+            finally
+            {
+                m_bFinished = true;
+            }
         }
 
         public void Rollback()
         {
-            m_trnInner.Rollback();
-            m_bFinished = true;
+            try
+            {
+                m_trnInner.Rollback();
+            }
+            finally
+            {
+                m_bFinished = true;
+            }
         }
     }
 
@@ -486,10 +506,16 @@ namespace System.Data.OleDb
             }
 
             DbConnection conInner = m_conConnection.InnerConnection;
+            bool bInTrans = m_objTrans != null && m_objTrans.AppliesTo(conInner);
+            // As in OleDb, a command on a connection with a pending transaction must carry it.
+            if (!bInTrans && m_conConnection.HasPendingTransaction)
+            {
+                throw new InvalidOperationException("The command requires the transaction that is pending on its connection.");
+            }
             DbCommand cmdInner = conInner.CreateCommand();
             cmdInner.CommandText = m_strCommandText;
             cmdInner.CommandType = m_eumCommandType;
-            if (m_objTrans != null && m_objTrans.AppliesTo(conInner))
+            if (bInTrans)
             {
                 cmdInner.Transaction = m_objTrans.InnerTransaction;
             }
@@ -557,6 +583,11 @@ namespace System.Data.OleDb
         {
             m_cmdSelect.CommandText = p_strSelect;
             m_cmdSelect.Connection = p_conConnection;
+        }
+
+        public OleDbCommand SelectCommand
+        {
+            get { return m_cmdSelect; }
         }
 
         // Opens a closed connection for the fill and closes it again, as OleDb does.
