@@ -271,7 +271,7 @@ namespace DrabeNix.ADODB
         //返回值：成功返回true，失败返回false并获得具体错误信息
         public bool Open(string p_strSQL,ref DataTable p_result)
         {
-            // Does not check or open the connection. The adapter opens a closed connection for the
+            // Does not require an open connection: the adapter opens a closed connection for the
             // fill and closes it again. m_strError is left unchanged on success.
             OleDbDataAdapter MyAdapter = new OleDbDataAdapter(p_strSQL, m_conDBConnection);
             // Same transaction binding as in Open().
