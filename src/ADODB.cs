@@ -733,7 +733,7 @@ namespace DrabeNix.ADODB
         }
 
         /// <summary>
-        /// Counter behind GenerateParameterName. It is never reset by the code shown, so names keep
+        /// Counter behind GenerateParameterName. It is never reset, so names keep
         /// increasing for the life of the object.
         /// </summary>
         protected int m_iParamIndex = 1;
