@@ -1200,10 +1200,10 @@ namespace DrabeNix.ADODB
         }
 
         //通过参数名称获得参数，参数类型:string类型
-        //返回值：成功返回true，p_iParaValue为参数值，失败返回false并获得具体错误信息，p_iParaValue为空字符串
-        public bool GetParameterValue(string p_strParaName, out string p_iParaValue)
+        //返回值：成功返回true，p_strParaValue为参数值，失败返回false并获得具体错误信息，p_strParaValue为空字符串
+        public bool GetParameterValue(string p_strParaName, out string p_strParaValue)
         {
-            p_iParaValue = "";
+            p_strParaValue = "";
             if (!CheckParameter(p_strParaName))
             {
                 return false;
@@ -1211,7 +1211,7 @@ namespace DrabeNix.ADODB
 
             try
             {
-                p_iParaValue = Convert.ToString(m_cmdCommand.Parameters[p_strParaName].Value);
+                p_strParaValue = Convert.ToString(m_cmdCommand.Parameters[p_strParaName].Value);
             }
             catch (Exception e)
             {
@@ -1225,10 +1225,10 @@ namespace DrabeNix.ADODB
 
 
         //通过参数名称获得参数，参数类型:double类型
-        //返回值：成功返回true，p_iParaValue为参数值，失败返回false并获得具体错误信息，p_iParaValue为0.0
-        public bool GetParameterValue(string p_strParaName, out double p_iParaValue)
+        //返回值：成功返回true，p_dParaValue为参数值，失败返回false并获得具体错误信息，p_dParaValue为0.0
+        public bool GetParameterValue(string p_strParaName, out double p_dParaValue)
         {
-            p_iParaValue = 0.0;
+            p_dParaValue = 0.0;
             if (!CheckParameter(p_strParaName))
             {
                 return false;
@@ -1236,7 +1236,7 @@ namespace DrabeNix.ADODB
 
             try
             {
-                p_iParaValue = Convert.ToDouble(m_cmdCommand.Parameters[p_strParaName].Value);
+                p_dParaValue = Convert.ToDouble(m_cmdCommand.Parameters[p_strParaName].Value);
             }
             catch (Exception e)
             {
@@ -1249,10 +1249,10 @@ namespace DrabeNix.ADODB
         }
 
         //通过参数名称获得参数，参数类型:bool类型
-        //返回值：成功返回true，p_iParaValue为参数值，失败返回false并获得具体错误信息，p_iParaValue为false
-        public bool GetParameterValue(string p_strParaName, out bool p_iParaValue)
+        //返回值：成功返回true，p_bParaValue为参数值，失败返回false并获得具体错误信息，p_bParaValue为false
+        public bool GetParameterValue(string p_strParaName, out bool p_bParaValue)
         {
-            p_iParaValue = false;
+            p_bParaValue = false;
             if (!CheckParameter(p_strParaName))
             {
                 return false;
@@ -1260,7 +1260,7 @@ namespace DrabeNix.ADODB
 
             try
             {
-                p_iParaValue = Convert.ToBoolean(m_cmdCommand.Parameters[p_strParaName].Value);
+                p_bParaValue = Convert.ToBoolean(m_cmdCommand.Parameters[p_strParaName].Value);
             }
             catch (Exception e)
             {
@@ -1272,10 +1272,10 @@ namespace DrabeNix.ADODB
             return true;
         }
         //通过参数名称获得参数，参数类型:DateTime类型
-        //返回值：成功返回true，p_iParaValue为参数值，失败返回false并获得具体错误信息，p_iParaValue为DateTime。Today
-        public bool GetParameterValue(string p_strParaName, out DateTime p_iParaValue)
+        //返回值：成功返回true，p_dtParaValue为参数值，失败返回false并获得具体错误信息，p_dtParaValue为DateTime。Today
+        public bool GetParameterValue(string p_strParaName, out DateTime p_dtParaValue)
         {
-            p_iParaValue = DateTime.Today;
+            p_dtParaValue = DateTime.Today;
             if (!CheckParameter(p_strParaName))
             {
                 return false;
@@ -1283,7 +1283,7 @@ namespace DrabeNix.ADODB
 
             try
             {
-                p_iParaValue = Convert.ToDateTime(m_cmdCommand.Parameters[p_strParaName].Value);
+                p_dtParaValue = Convert.ToDateTime(m_cmdCommand.Parameters[p_strParaName].Value);
             }
             catch (Exception e)
             {
@@ -1297,7 +1297,7 @@ namespace DrabeNix.ADODB
         }
 
         //通过参数名称获得参数，参数类型:object类型
-        //返回值：成功返回true，p_iParaValue为参数值，失败返回false并获得具体错误信息，p_iParaValue为null
+        //返回值：成功返回true，p_objParaValue为参数值，失败返回false并获得具体错误信息，p_objParaValue为null
         public bool GetParameterValue(string p_strParaName, out object p_objParaValue)
         {
             p_objParaValue = null;
