@@ -992,7 +992,6 @@ namespace DrabeNix.ADODB
         //分配参数空间
         protected bool GenerateParameter(out OleDbParameter p_objParam)
         {
-            p_objParam = null;
             // The name and type are placeholders. Every caller overwrites ParameterName and
             // OleDbType.
             p_objParam = new OleDbParameter("a1", OleDbType.VarBinary);
@@ -1002,7 +1001,6 @@ namespace DrabeNix.ADODB
         protected bool GenerateParameter(string p_strName, OleDbType p_Type, int p_iSize, out OleDbParameter p_objParam)
         {
 
-            p_objParam = null;
             p_objParam = new OleDbParameter(p_strName, p_Type, p_iSize);
             return (p_objParam != null);
         }
@@ -1583,7 +1581,7 @@ namespace DrabeNix.ADODB
                 return strReturn;
             }
 
-            DateTime dt = DateTime.Now;
+            DateTime dt;
             if (!DateTime.TryParse(p_DataTime.ToString(), out dt))
             {
                 return strReturn;
