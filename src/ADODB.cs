@@ -1522,11 +1522,7 @@ namespace DrabeNix.ADODB
                     }
                     else
                     {
-                        strTmpRet = "";
-                        strLeft = "";
-
-                        char[] chars = strReturn.ToCharArray();
-                        foreach(char ch in chars)
+                        foreach (char ch in strReturn)
                         {
                             switch (ch)
                             {
@@ -1552,7 +1548,7 @@ namespace DrabeNix.ADODB
                         {
                             // When the input ends with a quote or '&', the trailing "||" is
                             // stripped. For example, ab' becomes 'ab'||CHR(39).
-                            strReturn = strTmpRet.Trim('|', '|');
+                            strReturn = strTmpRet.Trim('|');
                         }
                     }
                     break;
