@@ -1634,7 +1634,7 @@ namespace DrabeNix.ADODB
         #endregion
 
         #region 获取表名
-        public System.Collections.ArrayList GetTableNames()
+        public ArrayList GetTableNames()
         {
             // The fourth restriction limits rows to TABLE_TYPE "TABLE", so views and system tables
             // are not listed. The connection must be open.
@@ -1647,14 +1647,13 @@ namespace DrabeNix.ADODB
                 return null;
             }
 
-            System.Collections.ArrayList rt = new System.Collections.ArrayList();
-            foreach (System.Data.DataRow row in dt.Rows)
+            ArrayList alTableNames = new ArrayList();
+            foreach (DataRow row in dt.Rows)
             {
-                string strTableName = row["TABLE_NAME"].ToString();
-                rt.Add(strTableName);
+                alTableNames.Add(row["TABLE_NAME"].ToString());
             }
 
-            return rt;
+            return alTableNames;
         }
         #endregion
     }
