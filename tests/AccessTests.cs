@@ -62,7 +62,7 @@ public class AccessTests : IDisposable
         Assert.True(m_adoCon.AddCommandParameter(strNames[2], 1.5, ParameterDirection.Input));
         Assert.True(m_adoCon.AddCommandParameter(strNames[3], m_dtPicked, ParameterDirection.Input));
         Assert.True(m_adoCon.AddCommandParameter(strNames[4], true, ParameterDirection.Input));
-        Assert.True(m_adoCon.AddCommandParameter(strNames[5], (object)new byte[] { 1, 2, 3 }, 3, ParameterDirection.Input));
+        Assert.True(m_adoCon.AddCommandParameter(strNames[5], new byte[] { 1, 2, 3 }, 3, ParameterDirection.Input));
         Assert.Equal(1, m_adoCon.ExecuteSQL("INSERT INTO fruit VALUES (" + string.Join(", ", strNames) + ")"));
 
         CDataSet dsRow = new CDataSet(m_adoCon);

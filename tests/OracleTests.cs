@@ -81,7 +81,7 @@ public class OracleTests
         adoCon.AddCommandParameter(":a2", 21, ParameterDirection.InputOutput);
         adoCon.AddCommandParameter(":a3", true, ParameterDirection.Input);
         adoCon.AddCommandParameter(":a4", 3.0, ParameterDirection.Input);
-        adoCon.AddCommandParameter(":a5", (object)new byte[] { 1, 2 }, 2, ParameterDirection.Input);
+        adoCon.AddCommandParameter(":a5", new byte[] { 1, 2 }, 2, ParameterDirection.Input);
         adoCon.AddCommandParameter(":a6", dtPicked, ParameterDirection.Input);
         adoCon.AddCommandParameter(":o1", "", 40, ParameterDirection.Output);
         adoCon.AddCommandParameter(":o2", 0.0, ParameterDirection.Output);
