@@ -58,9 +58,10 @@ namespace System.Data.OleDb
             get { return m_conInner; }
         }
 
-        internal bool HasPendingTransaction
+        // The transaction begun on the current session, until it is committed or rolled back.
+        internal OleDbTransaction PendingTransaction
         {
-            get { return m_objTrans != null && m_objTrans.AppliesTo(m_conInner); }
+            get { return m_objTrans != null && m_objTrans.AppliesTo(m_conInner) ? m_objTrans : null; }
         }
         #endregion
 
@@ -506,18 +507,18 @@ namespace System.Data.OleDb
             }
 
             DbConnection conInner = m_conConnection.InnerConnection;
-            bool bInTrans = m_objTrans != null && m_objTrans.AppliesTo(conInner);
+            OleDbTransaction objPending = m_conConnection.PendingTransaction;
             // As in OleDb, a command on a connection with a pending transaction must carry it.
-            if (!bInTrans && m_conConnection.HasPendingTransaction)
+            if (objPending != null && m_objTrans != objPending)
             {
                 throw new InvalidOperationException("The command requires the transaction that is pending on its connection.");
             }
             DbCommand cmdInner = conInner.CreateCommand();
             cmdInner.CommandText = m_strCommandText;
             cmdInner.CommandType = m_eumCommandType;
-            if (bInTrans)
+            if (objPending != null)
             {
-                cmdInner.Transaction = m_objTrans.InnerTransaction;
+                cmdInner.Transaction = objPending.InnerTransaction;
             }
             for (int i = 0; i < m_colParameters.Count; i++)
             {
